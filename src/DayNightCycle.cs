@@ -1,0 +1,7 @@
+namespace IxvoVo.Aquarium
+{
+    public enum DayNightCycle
+    {
+        EveryMinute
+    }
+}
