@@ -77,8 +77,6 @@ namespace IxvoVo.Aquarium
             }
             UIManager.StartApplication();
 
-            BeginGame();
-
         }
 
         public void BeginGame()

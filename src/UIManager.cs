@@ -233,7 +233,7 @@ namespace IxvoVo.Aquarium
             StartCoroutine(CardanoManager.Instance.GetTransactionUTXOs(transaction, (transactionResult) => {
                 bool validamount = false;
 
-                string matchAmount = (RequestedRegisterADA * 1000000.0d).ToString();
+                string matchAmount = Math.Round(RequestedRegisterADA * 1000000.0d).ToString();
                 foreach(output rout in transactionResult.outputs)
                 {
                     if(rout.amount[0].quantity == matchAmount)

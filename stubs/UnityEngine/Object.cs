@@ -175,6 +175,16 @@ namespace UnityEngine
             return default(T);
         }
 
+        public T[] GetComponents<T>()
+        {
+            return components.Where(c => !c.destroyed).OfType<T>().ToArray();
+        }
+
+        public Component[] GetComponents(Type type)
+        {
+            return components.Where(c => !c.destroyed && type.IsInstanceOfType(c)).ToArray();
+        }
+
         public T GetComponentInChildren<T>(bool includeInactive = false)
         {
             return GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
