@@ -149,7 +149,7 @@ class ProGifTextureBuilderV1
                 step++;
             }
 
-            if (i != 0 && i % xNum == 0)
+            if ((i + 1) % xNum == 0)
                 counter++;
         }
         counter = 0;
@@ -161,7 +161,7 @@ class ProGifTextureBuilderV1
                 step++;
             }
             
-            if (i != 0 && i % xNum == 0)
+            if ((i + 1) % xNum == 0)
                 counter++;
         }
         counter = 0;
@@ -172,7 +172,7 @@ class ProGifTextureBuilderV1
                 newData[i] = decodedData[step];
                 step++;
             }
-            if (i != 0 && i % xNum == 0)
+            if ((i + 1) % xNum == 0)
                 counter++;
         }
         counter = 0;
@@ -184,7 +184,7 @@ class ProGifTextureBuilderV1
                 step++;
             }
 
-            if (i != 0 && i % xNum == 0)
+            if ((i + 1) % xNum == 0)
                 counter++;
         }
      
