@@ -28,35 +28,29 @@ namespace IxvoVo.Aquarium
             Instance = this;
         }
 
-        private UnityWebRequest ApiRequest(string path)
+        private IEnumerator ApiGet(string path, Action<string> callback, Action<string> error)
         {
             var www = UnityWebRequest.Get(APIROOT + path);
             www.SetRequestHeader("project_id", ProjectId);
-            return www;
+            yield return www.SendWebRequest();
+            if (www.result != UnityWebRequest.Result.Success)
+            {
+                error(www.error);
+            }
+            else
+            {
+                callback(www.downloadHandler.text);
+            }
         }
 
         public IEnumerator GetTransactionUTXOs(string hash, Action<transaction> callback, Action<string> error)
         {
-            var www = ApiRequest($"txs/{hash}/utxos");
-            yield return www.SendWebRequest();
-            if (www.result != UnityWebRequest.Result.Success)
-            {
-                error(www.error);
-                yield break;
-            }
-            callback(JsonConvert.DeserializeObject<transaction>(www.downloadHandler.text));
+            return ApiGet($"txs/{hash}/utxos", text => callback(JsonConvert.DeserializeObject<transaction>(text)), error);
         }
 
         public IEnumerator GetWalletStakeFromAddress(string walletAddress, Action<string> callback, Action<string> error)
         {
-            var www = ApiRequest($"addresses/{walletAddress}");
-            yield return www.SendWebRequest();
-            if (www.result != UnityWebRequest.Result.Success)
-            {
-                error(www.error);
-                yield break;
-            }
-            callback(JsonConvert.DeserializeObject<address>(www.downloadHandler.text).stake_address);
+            return ApiGet($"addresses/{walletAddress}", text => callback(JsonConvert.DeserializeObject<address>(text).stake_address), error);
         }
 
         public void GetAllWalletAssetListFromBlockchain(string stake, string order, Action<List<assetinfo>> callback)
@@ -73,14 +67,14 @@ namespace IxvoVo.Aquarium
             var assets = new List<assetinfo>();
             for (int page = 1; ; page++)
             {
-                var www = ApiRequest($"accounts/{stake}/addresses/assets?order={order}&count=100&page={page}");
-                yield return www.SendWebRequest();
-                if (www.result != UnityWebRequest.Result.Success)
+                List<assetinfo> pageAssets = null;
+                yield return ApiGet($"accounts/{stake}/addresses/assets?order={order}&count=100&page={page}",
+                    text => pageAssets = JsonConvert.DeserializeObject<List<assetinfo>>(text),
+                    message => Debug.Log("Unable to list the assets of " + stake + ": " + message));
+                if (pageAssets == null)
                 {
-                    Debug.Log("Unable to list the assets of " + stake + ": " + www.error);
                     yield break;
                 }
-                var pageAssets = JsonConvert.DeserializeObject<List<assetinfo>>(www.downloadHandler.text);
                 assets.AddRange(pageAssets);
                 if (pageAssets.Count < 100)
                 {
@@ -92,14 +86,7 @@ namespace IxvoVo.Aquarium
 
         public IEnumerator GetNFTInfoFromBlockchain(string asset, bool flag, Action<string> contents, Action<string, string> error)
         {
-            var www = ApiRequest($"assets/{asset}");
-            yield return www.SendWebRequest();
-            if (www.result != UnityWebRequest.Result.Success)
-            {
-                error?.Invoke(asset, www.error);
-                yield break;
-            }
-            contents(www.downloadHandler.text);
+            return ApiGet($"assets/{asset}", contents, message => error?.Invoke(asset, message));
         }
 
         /// <summary>
