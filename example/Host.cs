@@ -68,9 +68,9 @@ namespace Example
                         return;
                 }
             }
-            catch (Exception e) when (e is ArgumentOutOfRangeException || e is NullReferenceException || e is FormatException || e is ArgumentException)
+            catch (Exception e)
             {
-                _out.WriteLine($"'{line}': {e.Message}");
+                _out.WriteLine($"'{line}': {(e.InnerException ?? e).Message}");
             }
             var after = Snapshot();
             foreach (var entry in after.Where(e => !before.TryGetValue(e.Key, out var old) || old != e.Value))

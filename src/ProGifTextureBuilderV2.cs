@@ -107,7 +107,7 @@ class ProGifTextureBuilderV2
                     
                     // Interlace passes run start 0 step 8, then 4 step 8, then 2 step 4, then 1
                     // step 2. A height of 8 gives rows 0,4,2,6,1,3,5,7.
-                    if (interlacey >= y1)
+                    while (interlacey >= y1)
                     {
                         pass++;
                         switch (pass)

@@ -69,11 +69,12 @@ namespace Tests
         [MemberData(nameof(Builders))]
         public void GifBuildersReorderInterlacedRows(string version)
         {
-            var gif = new GifData { m_logicalScreenWidth = 2, m_logicalScreenHeight = 8 };
-            gif.m_imageBlockList.Add(new ImageBlock { m_imageWidth = 2, m_imageHeight = 8, m_interlaceFlag = true });
-            var data = new byte[] { 0, 4, 2, 6, 1, 3, 5, 7 }.SelectMany(row => new[] { row, row }).ToArray();
+            // Four rows arrive as 0, 2, 1, 3: the pass that starts at row 4 is empty.
+            var gif = new GifData { m_logicalScreenWidth = 2, m_logicalScreenHeight = 4 };
+            gif.m_imageBlockList.Add(new ImageBlock { m_imageWidth = 2, m_imageHeight = 4, m_interlaceFlag = true });
+            var data = new byte[] { 0, 0, 2, 2, 1, 1, 3, 3 };
             var pixels = Make(version)(gif, new List<GifTexture>(), 0, new List<ushort> { 0 }, data, -1);
-            Assert.Equal(Enumerable.Range(0, 16).Select(i => Table[7 - i / 2]), pixels.Select(p => new[] { p.r, p.g, p.b }));
+            Assert.Equal(Enumerable.Range(0, 8).Select(i => Table[3 - i / 2]), pixels.Select(p => new[] { p.r, p.g, p.b }));
         }
 
         [Fact]
