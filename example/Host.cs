@@ -127,7 +127,7 @@ namespace Example
         {
             var parts = path.Split('/');
             var all = Engine.RootObjects.SelectMany(r => r.GetComponentsInChildren<Transform>(true)).Select(t => t.gameObject).ToList();
-            var found = all.FirstOrDefault(o => o.name == parts[0] && o.activeInHierarchy) ?? all.FirstOrDefault(o => o.name == parts[0]);
+            var found = all.FirstOrDefault(o => o.name == parts[0] && Visible(o)) ?? all.FirstOrDefault(o => o.name == parts[0]);
             foreach (var part in parts.Skip(1))
             {
                 if (found == null)
@@ -228,9 +228,22 @@ namespace Example
             }
         }
 
+        /// <summary>Active, not hidden, and not to be destroyed at the end of this frame.</summary>
+        private static bool Visible(GameObject go)
+        {
+            for (var t = go.transform; t != null; t = t.parent)
+            {
+                if (Engine.pendingDestroy.Contains(t.gameObject))
+                {
+                    return false;
+                }
+            }
+            return go.activeInHierarchy && go.hideFlags == HideFlags.None;
+        }
+
         private void Show(GameObject go, int depth)
         {
-            if (!go.activeInHierarchy || go.hideFlags != HideFlags.None)
+            if (!Visible(go))
             {
                 return;
             }
@@ -253,7 +266,7 @@ namespace Example
 
         private static void Snapshot(GameObject go, string parent, Dictionary<string, string> lines)
         {
-            if (!go.activeInHierarchy || go.hideFlags != HideFlags.None)
+            if (!Visible(go))
             {
                 return;
             }
