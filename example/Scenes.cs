@@ -346,7 +346,7 @@ namespace Example
                 // Floor, ground decorations, NFTs and fish, from the bottom up, inside the camera bounds.
                 Grid(biome, "Floor", -9, 2, null);
                 Grid(biome, "Ground", -4, 6, null);
-                var nft = Grid(biome, "NFT", 1, 4, -7);
+                Grid(biome, "NFT", 1, 4, -7);
                 Grid(biome, "Fish", 6, 4, null);
             }
             return biome;
