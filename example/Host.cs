@@ -157,7 +157,7 @@ namespace Example
         }
 
         /// <summary>[object:]Component.Method args: a public method of the scene's component.</summary>
-        public object Call(string target, string[] args)
+        public void Call(string target, string[] args)
         {
             string objectName = target.Contains(':') ? target.Substring(0, target.IndexOf(':')) : null;
             string member = target.Substring(target.IndexOf(':') + 1);
@@ -168,7 +168,7 @@ namespace Example
             if (type == null)
             {
                 _out.WriteLine($"no component '{typeName}'");
-                return null;
+                return;
             }
             Component component = objectName != null ? Find(objectName)?.GetComponents(type).FirstOrDefault()
                 : Engine.RootObjects.SelectMany(r => r.GetComponentsInChildren<Component>()).FirstOrDefault(c => type.IsInstanceOfType(c));
@@ -176,7 +176,7 @@ namespace Example
             if (component == null || method == null)
             {
                 _out.WriteLine($"no {(component == null ? "component" : "method")} for '{target}' with {args.Length} arguments");
-                return null;
+                return;
             }
             int next = 0;
             var values = method.GetParameters().Select(p => typeof(Delegate).IsAssignableFrom(p.ParameterType) ? Printer(p.ParameterType, p.Name) : Convert(args[next++], p.ParameterType)).ToArray();
@@ -189,7 +189,6 @@ namespace Example
             {
                 _out.WriteLine($"  returned {result}");
             }
-            return result;
         }
 
         private object Convert(string text, Type type)

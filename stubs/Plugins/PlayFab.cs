@@ -19,12 +19,10 @@ namespace PlayFab
 {
     public enum PlayFabErrorCode
     {
-        Success = 0,
         InvalidParams = 1000,
         AccountNotFound = 1001,
         InvalidUsernameOrPassword = 1142,
         UsernameNotAvailable = 1009,
-        NotAuthenticated = 1074,
         TooManyUploadAttempts = 1377,
         FileNotFound = 1378
     }
@@ -48,7 +46,6 @@ namespace PlayFab
 
     public enum PluginContract
     {
-        PlayFab_Serializer,
         PlayFab_Transport
     }
 
@@ -108,6 +105,21 @@ namespace PlayFab
             return Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(password)));
         }
 
+        internal static void Answer<T>(PlayFabError error, Func<T> result, Action<T> resultCallback, Action<PlayFabError> errorCallback)
+        {
+            PlayFabHttp.Later(() =>
+            {
+                if (error != null)
+                {
+                    errorCallback?.Invoke(error);
+                }
+                else
+                {
+                    resultCallback?.Invoke(result());
+                }
+            });
+        }
+
         public static bool IsClientLoggedIn()
         {
             return _loggedIn;
@@ -135,17 +147,7 @@ namespace PlayFab
                 Directory.CreateDirectory(Folder);
                 File.WriteAllText(Path.Combine(Folder, "users.json"), JsonConvert.SerializeObject(users));
             }
-            PlayFabHttp.Later(() =>
-            {
-                if (error != null)
-                {
-                    errorCallback?.Invoke(error);
-                }
-                else
-                {
-                    resultCallback?.Invoke(new RegisterPlayFabUserResult { Username = request.Username });
-                }
-            });
+            Answer(error, () => new RegisterPlayFabUserResult(), resultCallback, errorCallback);
         }
 
         public static void LoginWithPlayFab(LoginWithPlayFabRequest request, Action<LoginResult> resultCallback, Action<PlayFabError> errorCallback)
@@ -155,19 +157,11 @@ namespace PlayFab
                 : user.Password != Hash(request.Password ?? "") ? Fail(PlayFabErrorCode.InvalidUsernameOrPassword, "Invalid username or password")
                 : null;
             _loggedIn = error == null;
-            PlayFabHttp.Later(() =>
+            Answer(error, () => new LoginResult
             {
-                if (error != null)
-                {
-                    errorCallback?.Invoke(error);
-                    return;
-                }
-                resultCallback?.Invoke(new LoginResult
-                {
-                    SessionTicket = Convert.ToHexString(RandomNumberGenerator.GetBytes(16)),
-                    EntityToken = new EntityTokenResponse { Entity = new EntityKey { Id = user.EntityId, Type = "title_player_account" } }
-                });
-            });
+                SessionTicket = Convert.ToHexString(RandomNumberGenerator.GetBytes(16)),
+                EntityToken = new EntityTokenResponse { Entity = new EntityKey { Id = user.EntityId, Type = "title_player_account" } }
+            }, resultCallback, errorCallback);
         }
     }
 
@@ -180,25 +174,10 @@ namespace PlayFab
             return folder;
         }
 
-        private static void Answer<T>(PlayFabError error, Func<T> result, Action<T> resultCallback, Action<PlayFabError> errorCallback)
-        {
-            PlayFabHttp.Later(() =>
-            {
-                if (error != null)
-                {
-                    errorCallback?.Invoke(error);
-                }
-                else
-                {
-                    resultCallback?.Invoke(result());
-                }
-            });
-        }
-
         public static void GetFiles(GetFilesRequest request, Action<GetFilesResponse> resultCallback, Action<PlayFabError> errorCallback)
         {
             var files = EntityFolder(request.Entity, "files");
-            Answer(null, () => new GetFilesResponse
+            PlayFabClientAPI.Answer(null, () => new GetFilesResponse
             {
                 Metadata = Directory.GetFiles(files).ToDictionary(Path.GetFileName, f => new GetFileMetadata { FileName = Path.GetFileName(f), DownloadUrl = new Uri(f).AbsoluteUri })
             }, resultCallback, errorCallback);
@@ -215,7 +194,7 @@ namespace PlayFab
             {
                 names.ForEach(n => File.WriteAllBytes(Path.Combine(pending, n), new byte[0]));
             }
-            Answer(error, () => new InitiateFileUploadsResponse
+            PlayFabClientAPI.Answer(error, () => new InitiateFileUploadsResponse
             {
                 UploadDetails = names.Select(n => new InitiateFileUploadMetadata { FileName = n, UploadUrl = new Uri(Path.Combine(pending, n)).AbsoluteUri }).ToList()
             }, resultCallback, errorCallback);
@@ -225,7 +204,7 @@ namespace PlayFab
         {
             var pending = EntityFolder(request.Entity, "pending");
             request.FileNames.ForEach(n => File.Delete(Path.Combine(pending, Path.GetFileName(n))));
-            Answer(null, () => new AbortFileUploadsResponse(), resultCallback, errorCallback);
+            PlayFabClientAPI.Answer(null, () => new AbortFileUploadsResponse(), resultCallback, errorCallback);
         }
 
         public static void FinalizeFileUploads(FinalizeFileUploadsRequest request, Action<FinalizeFileUploadsResponse> resultCallback, Action<PlayFabError> errorCallback)
@@ -238,7 +217,7 @@ namespace PlayFab
                 request.FileNames.ForEach(n => File.Move(Path.Combine(pending, Path.GetFileName(n)), Path.Combine(files, Path.GetFileName(n)), true));
             }
             var error = missing == null ? null : PlayFabClientAPI.Fail(PlayFabErrorCode.FileNotFound, "No pending upload of " + missing);
-            Answer(error, () => new FinalizeFileUploadsResponse(), resultCallback, errorCallback);
+            PlayFabClientAPI.Answer(error, () => new FinalizeFileUploadsResponse(), resultCallback, errorCallback);
         }
     }
 }
@@ -319,7 +298,6 @@ namespace PlayFab.ClientModels
 
     public class RegisterPlayFabUserResult
     {
-        public string Username;
     }
 
     public class LoginWithPlayFabRequest

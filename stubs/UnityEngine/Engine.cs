@@ -228,12 +228,8 @@ namespace UnityEngine
 
         private static void Send(MonoBehaviour behaviour, string message)
         {
-            var method = Message(behaviour.GetType(), message);
-            if (method != null)
-            {
-                Action action = (Action)Delegate.CreateDelegate(typeof(Action), behaviour, method);
-                Call(behaviour, ref action, message);
-            }
+            Action action = null;
+            Call(behaviour, ref action, message);
         }
 
         private static void Call(MonoBehaviour behaviour, ref Action action, string message)
@@ -477,16 +473,12 @@ namespace UnityEngine
         public static float time { get { return (float)Engine.time; } }
         public static float deltaTime { get { return Engine.deltaTime; } }
         public static float fixedDeltaTime { get { return 0.02f; } }
-        public static int frameCount { get { return Engine.frameCount; } }
     }
 
     public enum KeyCode
     {
         None = 0,
-        Tab = 9,
         Return = 13,
-        Escape = 27,
-        Space = 32,
         KeypadEnter = 271
     }
 

@@ -18,7 +18,6 @@ namespace UnityEngine.Networking
     public class UnityWebRequestAsyncOperation : AsyncOperation
     {
         internal volatile bool done;
-        public UnityWebRequest webRequest { get; internal set; }
         public override bool isDone { get { return done; } }
     }
 
@@ -41,7 +40,6 @@ namespace UnityEngine.Networking
         public string method { get; set; }
         public Result result { get; private set; }
         public string error { get; private set; }
-        public long responseCode { get; private set; }
         public DownloadHandler downloadHandler { get; } = new DownloadHandler();
 
         public static UnityWebRequest Get(string uri)
@@ -74,7 +72,7 @@ namespace UnityEngine.Networking
 
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
-            var operation = new UnityWebRequestAsyncOperation { webRequest = this };
+            var operation = new UnityWebRequestAsyncOperation();
             var message = new HttpRequestMessage(new HttpMethod(method), MapUrl(url));
             if (body != null)
             {
@@ -93,7 +91,7 @@ namespace UnityEngine.Networking
                 {
                     using (var response = await client.SendAsync(message))
                     {
-                        responseCode = (long)response.StatusCode;
+                        int responseCode = (int)response.StatusCode;
                         downloadHandler.data = await response.Content.ReadAsByteArrayAsync();
                         result = responseCode >= 400 ? Result.ProtocolError : Result.Success;
                         error = responseCode >= 400 ? $"HTTP/1.1 {responseCode} {response.ReasonPhrase}" : null;

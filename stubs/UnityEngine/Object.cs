@@ -17,8 +17,6 @@ namespace UnityEngine
     public enum HideFlags
     {
         None = 0,
-        HideInHierarchy = 1,
-        DontSave = 52,
         HideAndDontSave = 61
     }
 

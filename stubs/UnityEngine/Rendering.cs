@@ -147,7 +147,6 @@ namespace UnityEngine
         public void SetColor(string name, Color value) { properties[name] = value; }
         public Color GetColor(string name) { return properties.ContainsKey(name) ? Get<Color>(name) : Color.white; }
         public void SetVector(string name, Vector4 value) { properties[name] = value; }
-        public Vector4 GetVector(string name) { return Get<Vector4>(name); }
         public void SetFloat(string name, float value) { properties[name] = value; }
         public float GetFloat(string name) { return Get<float>(name); }
         public void SetTexture(string name, Texture value) { properties[name] = value; }
@@ -156,7 +155,6 @@ namespace UnityEngine
 
     public class Renderer : Component
     {
-        public bool enabled { get; set; } = true;
         public Material[] sharedMaterials = new Material[0];
         [NonSerialized] private bool ownMaterials;
 
@@ -204,11 +202,9 @@ namespace UnityEngine
 
     public sealed class Sprite : Object
     {
-        public Texture2D texture { get; private set; }
-
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot)
         {
-            return new Sprite { texture = texture };
+            return new Sprite();
         }
     }
 
