@@ -172,7 +172,11 @@ namespace IxvoVo.Aquarium
 
 
             AddingFish -= 1;
-            Global.Instance.CurrentBiomeSettings.DecreaseItemsToLoad();
+            if (index >= 0)
+            {
+                // Guest fish were never counted by InitItemsToLoad.
+                Global.Instance.CurrentBiomeSettings.DecreaseItemsToLoad();
+            }
         }
 
         public void RemoveFish(string name)

@@ -274,9 +274,8 @@ namespace IxvoVo.Aquarium
         }
 
         /// <summary>
-        /// Turning edit mode off hides the grids and uploads settings_v2.json. The upload happens
-        /// only if an item was created through CreateDecoration in this session (EditObject is
-        /// set).
+        /// Turning edit mode off hides the grids and uploads settings_v2.json, so every layout
+        /// change of the session (floor tile, moves, scales, rotations, deletions) is kept.
         /// </summary>
         public void ToggleEdit()
         {
@@ -301,10 +300,7 @@ namespace IxvoVo.Aquarium
 
                 LayerText.gameObject.SetActive(false);
 
-                if (EditObject != null)
-                {
-                    Global.Instance.PlayFabManager.UploadConfig("settings_v2.json", Global.Instance.Settings);
-                }
+                Global.Instance.PlayFabManager.UploadConfig("settings_v2.json", Global.Instance.Settings);
                 ActiveDecoration = null;
                 ClearSelectedTiles();
             }
@@ -1039,10 +1035,12 @@ namespace IxvoVo.Aquarium
 
         public void FlipDecoration()
         {
-            if (EditObject != null)
+            EditItem editItem = GetActiveEditItem();
+
+            if (editItem != null)
             {
-                // Acts on the last created item (EditObject), not on the current selection.
-                EditObject.DecorationInstance.transform.Rotate(Vector3.left, 180);
+                ActiveDecoration.transform.Rotate(Vector3.left, 180);
+                editItem.SetDecorationInstance(ActiveDecoration, editItem.Layer ?? 1);
             }
         }
 

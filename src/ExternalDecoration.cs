@@ -40,9 +40,10 @@ namespace IxvoVo.Aquarium
         public void AssignAsset(string assetinfo)
         {
             this.AssetInfo = assetinfo;
-            if (Global.Instance.EditMode && Global.Instance.Editing.EditObject != null)
+            EditItem editItem = Global.Instance.Editing.EditItems.Find(ei => ei.DecorationInstance == this);
+            if (Global.Instance.EditMode && editItem != null)
             {
-                Global.Instance.Editing.EditObject.AssetInfo = assetinfo;
+                editItem.AssetInfo = assetinfo;
             }
             Global.Instance.CardanoManager.ProcessDetails(assetinfo, GetNFTDetails);
         }
@@ -57,7 +58,7 @@ namespace IxvoVo.Aquarium
 
         public void GetNFTDetails(string ipfshash, string name, JToken onchainmetadata, string encodeddata, string videohash)
         {
-            if (ipfshash != null || (!string.IsNullOrWhiteSpace(videohash)) || (!string.IsNullOrWhiteSpace(encodeddata)) && (!RequireSquare || (RequireSquare && string.IsNullOrWhiteSpace(videohash))))
+            if ((ipfshash != null || (!string.IsNullOrWhiteSpace(videohash)) || (!string.IsNullOrWhiteSpace(encodeddata))) && (!RequireSquare || (RequireSquare && string.IsNullOrWhiteSpace(videohash))))
             {
                 AssignImage("https://infura-ipfs.io/ipfs/" + ipfshash, name, encodeddata, videohash);
             }
@@ -101,9 +102,10 @@ namespace IxvoVo.Aquarium
                 var ratioY = (ratio / xyscale) / xyparent;
                 var newYScale = ratioY * gameObject.transform.localScale.y;
                 this.gameObject.transform.localScale = new Vector3(this.gameObject.transform.localScale.x, newYScale, this.gameObject.transform.localScale.z);
-                if (Global.Instance.EditMode && Global.Instance.Editing.EditObject != null)
+                EditItem editItem = Global.Instance.Editing.EditItems.Find(ei => ei.DecorationInstance == this);
+                if (Global.Instance.EditMode && editItem != null)
                 {
-                    Global.Instance.Editing.EditObject.Scale = gameObject.transform.localScale;
+                    editItem.Scale = gameObject.transform.localScale;
                 }
             }
             if (RequireSquare && ratio != 1f)
@@ -156,7 +158,7 @@ namespace IxvoVo.Aquarium
 
                     if (vp != null)
                     {
-                        if (VideoHash != null)
+                        if (!string.IsNullOrWhiteSpace(VideoHash))
                         {
                             ImageManager.Instance.SetVideoToObject("https://infura-ipfs.io/ipfs/" + VideoHash, this.gameObject.GetComponentInChildren<MeshRenderer>().gameObject);
                             vp.enabled = true;

@@ -296,9 +296,8 @@ namespace IxvoVo.Aquarium
                     GlobalFileLock -= 1;
                 }, OnSharedFailure);
 
-                // Releases the abort's immediate count and the count taken by UploadConfig,
-                // leaving only the one the abort callback releases.
-                GlobalFileLock -= 1;
+                // Releases the count taken by UploadConfig, leaving only the abort's count, which
+                // its callback or OnSharedFailure releases.
                 GlobalFileLock -= 1;
                 return;
             }
@@ -320,6 +319,8 @@ namespace IxvoVo.Aquarium
             },
             error => {
                 Debug.Log(error);
+                // No finalize follows a failed PUT, so UploadConfig's count is released here.
+                GlobalFileLock -= 1;
             });
 
             GlobalFileLock -= 1;

@@ -123,12 +123,14 @@ class ProGifTextureBuilderV1
                         // underlying pixel rather than writing alpha 0.
                         if (!filledPixels || opacity != 0 || !useBeforeTex)
                             pixels[x + (y * texWidth)] = new Color32(code[0], code[1], code[2], opacity);
-                        
-                        dataIndex++;
                     }
+                    dataIndex++;
                 }
             }
         }
+        // Pixels of the row past the canvas's right edge are skipped in the data.
+        if (currentRowIndex >= y0 && currentRowIndex < y1 && x1 > texWidth)
+            dataIndex += x1 - Math.Max(x0, texWidth);
     }
      
     /// <summary>

@@ -44,7 +44,7 @@ class ProGifTextureBuilderV2
             {
                 // Disposal 3 restores the newest earlier frame with disposal 0 or 1. If there is
                 // none, the canvas starts empty.
-                if (decodeIndex > 1 && lastDisposalMethod == 3)
+                if (decodeIndex > 0 && lastDisposalMethod == 3)
                 {
                     var fill = false;
                     for (var i = decodeIndex - 1; i >= 0; i--)
@@ -82,7 +82,7 @@ class ProGifTextureBuilderV2
                         var c0 = ((logicH - 1) - lry - i) * logicW + lrx;
                         for (var j = c0 + lrw; c0 < j; ++c0)
                         {
-                            if (c0 < pixels.Length)
+                            if (c0 >= 0 && c0 < pixels.Length)
                             {
                                 pixels[c0] = c;
                             }
@@ -133,15 +133,20 @@ class ProGifTextureBuilderV2
                 // Converts the image row to a bottom-up canvas row.
                 row = logicH - 1 - y0 - row;
 
-                if (row >= logicH)
+                // Rows below the canvas are skipped, their pixels still read from the data.
+                if (row < 0 || row >= logicH)
+                {
+                    k += x1;
                     continue;
+                }
 
                 var ofs = row * logicW;
                 var i0 = ofs + x0;
                 var i1 = i0 + x1;
+                var rowEnd = k + x1;
 
                 // Clips the span at the canvas row's right edge so it can't wrap into the next
-                // row.
+                // row; the clipped pixels are still skipped in the data.
                 if (ofs + logicW < i1) i1 = ofs + logicW;
 
                 while (i0 < i1)
@@ -162,6 +167,7 @@ class ProGifTextureBuilderV2
 
                     i0++;
                 }
+                k = rowEnd;
             }
             
             // These are recorded only after a complete draw. An exception leaves the previous

@@ -5,7 +5,8 @@ namespace IxvoVo.Aquarium
     public class SimpleCameraController : MonoBehaviour
     {
         /// <summary>
-        /// Once set, the camera takes its position and rotation and the field is cleared.
+        /// Once set, the camera takes its position and rotation; then the object is destroyed and
+        /// the field is cleared.
         /// </summary>
         public Transform TeleportTransform;
 
@@ -15,6 +16,7 @@ namespace IxvoVo.Aquarium
             {
                 transform.position = TeleportTransform.position;
                 transform.rotation = TeleportTransform.rotation;
+                Destroy(TeleportTransform.gameObject);
                 TeleportTransform = null;
             }
         }

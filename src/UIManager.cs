@@ -249,6 +249,12 @@ namespace IxvoVo.Aquarium
                     string fromaddress = transactionResult.inputs[0].address;
                     StartCoroutine(CardanoManager.Instance.GetWalletStakeFromAddress(fromaddress, (stake) => {
                         bool walletExists = Global.Instance.Account.wallets.Exists(w => w.stake == stake) ;
+                        if(walletExists)
+                        {
+                            RegisterCheck.text = "!! Wallet already linked !!";
+                            CheckingWallet = false;
+                            return;
+                        }
                         
                         wallet newwallet = new wallet();
                         newwallet.stake = stake;
@@ -414,7 +420,7 @@ namespace IxvoVo.Aquarium
                     fishassetcontents fishasset = JsonConvert.DeserializeObject<fishassetcontents>(contents);
                     wallet.fishassets.Add(fishasset);
                 }
-                else
+                else if(!String.IsNullOrWhiteSpace(contents))
                 {
                     externalassetcontents externalasset = JsonConvert.DeserializeObject<externalassetcontents>(contents);
                     wallet.externalassets.Add(externalasset);
@@ -434,10 +440,13 @@ namespace IxvoVo.Aquarium
                 failasset.retries += 1;
                 yield return new WaitForSeconds(5.0f);
                 Debug.Log("Retrying, attempt..." + (failasset.retries + 1).ToString());
-                processWalletAsset(wallet, assets, failasset);
+                GetAssetFromChain(wallet, assets, failasset);
             }
-            Debug.Log("asset failed");
-            processedAssets += 1;      
+            else
+            {
+                Debug.Log("asset failed");
+                processedAssets += 1;
+            }
         }
 
         public void AssignWallets()
@@ -461,7 +470,7 @@ namespace IxvoVo.Aquarium
 
         public void PasswordChanged()
         {
-            if(LastEnterPressedTime < DateTime.UtcNow.AddMilliseconds(10))
+            if(LastEnterPressedTime > DateTime.UtcNow.AddMilliseconds(-10))
             {
                 Global.Instance.PlayFabManager.Login();
             }
@@ -470,7 +479,7 @@ namespace IxvoVo.Aquarium
 
         public void UserNameChanged()
         {
-            if(LastEnterPressedTime < DateTime.UtcNow.AddMilliseconds(10))
+            if(LastEnterPressedTime > DateTime.UtcNow.AddMilliseconds(-10))
             {
                 Global.Instance.PlayFabManager.PasswordObject.GetComponent<TMP_InputField>().ActivateInputField();
             }

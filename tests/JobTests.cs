@@ -90,10 +90,15 @@ namespace Tests
             Register();
             Save("settings_v2.json", JObject.Parse(RockSettings));
             Start();
-            Do("wait 0.5", "type Username fishfan", "call UIManager.UserNameChanged", "type Password wrong1", "click LoginButton", "wait 1");
+            Do("wait 0.5", "type Username fishfan", "call UIManager.UserNameChanged");
+            Assert.False(Get<TMP_InputField>("Password").focused);
+            Do("key Return", "call UIManager.UserNameChanged", "type Password wrong1", "click LoginButton", "wait 1");
             Assert.True(Get<TMP_InputField>("Password").focused);
             Assert.Equal("Invalid username or password", Text("LoginStatus"));
-            Do("type Password secret123", "key Return", "call UIManager.PasswordChanged", "wait 4");
+            Thread.Sleep(20);
+            Do("type Password secret123", "call UIManager.PasswordChanged", "wait 1");
+            Assert.Equal("Invalid username or password", Text("LoginStatus"));
+            Do("key Return", "call UIManager.PasswordChanged", "wait 4");
             Assert.Equal("Log in complete", Text("LoginStatus"));
             Assert.Equal(new Vector3(0, -7, 0), Find("Biome/Ground/Bounds/Rock(Clone)").transform.position);
             Assert.Equal("Kelp Forest", Get<AudioSource>("AudioManager").clip.name);
@@ -136,6 +141,10 @@ namespace Tests
             Assert.Equal("stake1uxexamplestakeone", (string)wallet["stake"]);
             Assert.Equal(new[] { "Hawkfin #7", "Jawbreaker #42" }, wallet["fishassets"].Select(f => (string)f["onchain_metadata"]["name"]).OrderBy(n => n));
             Assert.Equal(5, wallet["externalassets"].Count());
+            AddTransaction("again", 2000100);
+            Do("type Transaction again", "click LinkButton", "wait 1");
+            Assert.Equal("!! Wallet already linked !!", Text("RegisterCheck"));
+            Assert.Single(Saved("account.json")["wallets"]);
         }
 
         [Fact]
@@ -205,10 +214,13 @@ namespace Tests
         public void AFloorTileReplacesTheFloor()
         {
             Start();
-            Do("wait 0.5", "click DemoButton", "wait 3", "click EditButton", "wait 1", "click LayerDownButton", "wait 1", "click \"Sand Tile\"", "click \"Pebble Tile\"", "wait 0.1");
+            Register();
+            Do("click EditButton", "wait 1", "click LayerDownButton", "wait 1", "click \"Sand Tile\"", "click \"Pebble Tile\"", "wait 0.1");
             Assert.Equal(new[] { "Pebble Tile(Clone)" }, Find("Biome/Floor/Bounds").transform.Cast<Transform>().Select(t => t.name));
             var tile = Global.Instance.CurrentBiomeSettings.EditItems.Single(i => i.Layer == 0);
             Assert.Equal(("Pebble Tile", 8f), (tile.Decoration, tile.Multiplier));
+            Do("click SaveButton", "wait 1");
+            Assert.Equal("Pebble Tile", (string)Saved("settings_v2.json")["BiomeSettings"][0]["EditItems"].Single()["Decoration"]);
         }
 
         [Fact]
@@ -225,15 +237,16 @@ namespace Tests
             var placed = rock.transform.localPosition;
             Do("mouse 10 540 down", "mouse 10 540 hold", "mouse 10 540 up");
             Assert.Equal(placed, rock.transform.localPosition);
-            Do("mouse 960 540 down", "mouse 960 540 up", "click RotateLeftButton", "click ScaleUpButton", "click MoveUpButton", "click FlipButton");
+            Do("mouse 960 540 down", "mouse 960 540 up", "click RotateLeftButton", "click ScaleUpButton", "click MoveUpButton");
             Assert.Equal(0.11f, rock.transform.localScale.x, 3);
             Assert.Equal(Quaternion.AngleAxis(15, Vector3.up).y, Global.Instance.Editing.EditObject.Rotation.y, 3);
 
             Drop("Plant", "mouse 960 540 down", "mouse 960 540 up", "click DeleteButton", "wait 0.1");
             Assert.Null(Find("Biome/Ground/Bounds/Plant(Clone)"));
-            Do("click SaveButton", "wait 1");
+            Do("mouse 960 540 down", "mouse 960 540 up", "click FlipButton", "click SaveButton", "wait 1");
             var saved = Saved("settings_v2.json")["BiomeSettings"][0]["EditItems"].Single();
             Assert.Equal(("Rock", 1, 0.11f), ((string)saved["Decoration"], (int)saved["Layer"], (float)Math.Round((float)saved["Scale"]["x"], 3)));
+            Assert.Equal((Quaternion.AngleAxis(15, Vector3.up) * Quaternion.AngleAxis(180, Vector3.left)).z, (float)saved["Rotation"]["z"], 3);
         }
 
         [Fact]
@@ -246,6 +259,7 @@ namespace Tests
             var frame = (ExternalDecoration)Global.Instance.Editing.ActiveDecoration;
             var texture = frame.GetComponent<MeshRenderer>().sharedMaterial.mainTexture;
             Assert.Equal((11, 16), (texture.width, texture.height));
+            Assert.Null(RenderTexture.active);
             Do("click NFTList/4", "wait 0.5");
             var gif = frame.GetComponentInChildren<ProGifPlayerRenderer>();
             Assert.Equal(2, gif.Frames.Count);
@@ -254,6 +268,13 @@ namespace Tests
             Assert.Equal("https://infura-ipfs.io/ipfs/QmVideoReef", frame.GetComponent<VideoPlayer>().url);
             Assert.True(frame.GetComponent<VideoPlayer>().isPlaying);
             Assert.Contains("QmVideoReef", Global.Instance.Editing.EditObject.AssetInfo);
+
+            // A square-only dome takes no NFT with a video; the frame, selected again, takes a new one.
+            Do("click \"Outer Dome\"", "wait 0.5", "click \"Outer Dome\"", "click NFTList/2", "wait 0.5");
+            var dome = (ExternalDecoration)Global.Instance.Editing.ActiveDecoration;
+            Assert.Equal((true, null), (dome.gameObject.activeSelf, dome.assetname));
+            Do("mouse 960 540 down", "mouse 960 540 up", "click NFTList/3", "wait 0.5", "click SaveButton", "wait 1");
+            Assert.Contains("Sunset", (string)Saved("settings_v2.json")["BiomeSettings"][0]["EditItems"].Single()["AssetInfo"]);
         }
 
         [Fact]
@@ -262,7 +283,7 @@ namespace Tests
             RegisterWithWallet();
             Do("click EditButton", "wait 2", "click LayerUpButton", "click LayerUpButton", "wait 1", "click Fish/0");
             Assert.Equal(new[] { "Hawkfin #7(Clone)" }, Fish());
-            Do("click SaveButton", "click SettingsButton", "click CloseSettingsButton", "wait 1");
+            Do("click SaveButton", "wait 1");
             Login();
             Assert.Equal(new[] { "Hawkfin #7(Clone)" }, Fish());
             Save("account.json", new account { username = "fishfan" });

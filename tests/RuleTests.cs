@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using IxvoVo.Aquarium;
 using Newtonsoft.Json.Linq;
@@ -77,6 +78,20 @@ namespace Tests
             Assert.Equal(Enumerable.Range(0, 8).Select(i => Table[3 - i / 2]), pixels.Select(p => new[] { p.r, p.g, p.b }));
         }
 
+        [Theory]
+        [MemberData(nameof(Builders))]
+        public void GifBuildersClipFramesThatOverflowTheScreen(string version)
+        {
+            // Past the right edge: each row's clipped pixel is still read from the data.
+            Assert.Equal(new[] { Clear, Red, Clear, Blue }, Frames(version, (1, 0, 2, 2, 0, -1, new byte[] { 1, 2, 3, 1 })));
+            // Past the bottom: the frame is drawn whole and is the next frame's base.
+            var low = (0, 1, 2, 2, (ushort)1, -1, new byte[] { 1, 1, 2, 2 });
+            Assert.Equal(new[] { Blue, Clear, Red, Red }, Frames(version, low, (0, 0, 1, 1, 0, -1, new byte[] { 3 })));
+            var cleared = version == "V1" ? Clear : Background;
+            low.Item5 = 2;
+            Assert.Equal(new[] { Clear, Blue, cleared, cleared }, Frames(version, low, (1, 0, 1, 1, 0, -1, new byte[] { 3 })));
+        }
+
         [Fact]
         public void AssetNamesFishNamesAndAssetCountFollowThePolicies()
         {
@@ -148,6 +163,43 @@ namespace Tests
             Do("wait 0.1");
             Assert.Equal(150, assets.Count);
             Assert.Equal(("unit149", "unit000"), (assets.First().id, assets.Last().id));
+        }
+
+        [Fact]
+        public void FailedUploadsReleaseTheirCount()
+        {
+            Start();
+            Do("wait 0.5", "type Username fishfan", "type Password secret123", "click RegisterButton");
+            string pending = null;
+            for (int frame = 0; frame < 100 && pending == null; frame++)
+            {
+                Engine.RunFrame();
+                pending = Directory.GetFiles(Path.Combine(Folder, "playfab"), "account.json", SearchOption.AllDirectories).FirstOrDefault();
+            }
+            File.Delete(pending);
+            Do("wait 4");
+            Assert.Equal("Log in complete", Text("LoginStatus"));
+            Assert.Equal(0, Global.Instance.PlayFabManager.GlobalFileLock);
+
+            File.WriteAllText(Path.Combine(Path.GetDirectoryName(pending), "settings_v2.json"), "");
+            Do("click SettingsButton", "click CloseSettingsButton", "wait 1");
+            Assert.Equal(0, Global.Instance.PlayFabManager.GlobalFileLock);
+        }
+
+        [Fact]
+        public void AFailedAssetLookupIsRetriedBeforeTheWalletIsSaved()
+        {
+            var chain = Chain;
+            var sunset = chain["assets"].Children<JProperty>().First(p => (string)p.Value["onchain_metadata"]["name"] == "Sunset");
+            sunset.Remove();
+            Chain = chain;
+            RegisterWithWallet();
+            Do("wait 4");
+            chain["assets"][sunset.Name] = sunset.Value;
+            Chain = chain;
+            Do("wait 5");
+            Assert.Equal("3 assets linked. Add your fish via edit mode from the top toolbar!", Text("RegisterCheck"));
+            Assert.Contains("Sunset", Saved("account.json")["wallets"][0]["externalassets"].Select(a => (string)a["onchain_metadata"]["name"]));
         }
     }
 }

@@ -86,10 +86,16 @@ namespace UnityEngine
 
     public class RenderTexture : Texture
     {
+        public static RenderTexture active { get; set; }
+
         public RenderTexture(int width, int height, int depth)
         {
             this.width = width;
             this.height = height;
+        }
+
+        public void Release()
+        {
         }
     }
 
@@ -97,6 +103,7 @@ namespace UnityEngine
     {
         public static void SetRenderTarget(RenderTexture rt)
         {
+            RenderTexture.active = rt;
         }
 
         public static void DrawTexture(Rect screenRect, Texture texture)
