@@ -300,7 +300,7 @@ namespace IxvoVo.Aquarium
 
                 LayerText.gameObject.SetActive(false);
 
-                Global.Instance.PlayFabManager.UploadConfig("settings_v2.json", Global.Instance.Settings);
+                Global.Instance.PlayFabManager.UploadConfig(Global.SETTINGSJSON, Global.Instance.Settings);
                 ActiveDecoration = null;
                 ClearSelectedTiles();
             }

@@ -60,7 +60,7 @@ namespace IxvoVo.Aquarium
         {
             if ((ipfshash != null || (!string.IsNullOrWhiteSpace(videohash)) || (!string.IsNullOrWhiteSpace(encodeddata))) && (!RequireSquare || (RequireSquare && string.IsNullOrWhiteSpace(videohash))))
             {
-                AssignImage("https://infura-ipfs.io/ipfs/" + ipfshash, name, encodeddata, videohash);
+                AssignImage(ImageManager.IMAGEHOSTPREFIX + ipfshash, name, encodeddata, videohash);
             }
             else
             {
@@ -160,7 +160,7 @@ namespace IxvoVo.Aquarium
                     {
                         if (!string.IsNullOrWhiteSpace(VideoHash))
                         {
-                            ImageManager.Instance.SetVideoToObject("https://infura-ipfs.io/ipfs/" + VideoHash, this.gameObject.GetComponentInChildren<MeshRenderer>().gameObject);
+                            ImageManager.Instance.SetVideoToObject(ImageManager.IMAGEHOSTPREFIX + VideoHash, this.gameObject.GetComponentInChildren<MeshRenderer>().gameObject);
                             vp.enabled = true;
                         }
                         else

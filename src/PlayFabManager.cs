@@ -92,7 +92,7 @@ namespace IxvoVo.Aquarium
                 yield return new WaitForSeconds(0.1f);
             }
 
-            Global.Instance.PlayFabManager.UploadConfig("settings_v2.json", Global.Instance.Settings);
+            Global.Instance.PlayFabManager.UploadConfig(Global.SETTINGSJSON, Global.Instance.Settings);
             while (GlobalFileLock > 0)
             {
                 yield return new WaitForSeconds(0.1f);
@@ -227,7 +227,7 @@ namespace IxvoVo.Aquarium
                 // counter raised.
                 GlobalFileLock -= 1;
 
-                if(fileData.FileName == "settings_v2.json")
+                if(fileData.FileName == Global.SETTINGSJSON)
                 {
                     Global.Instance.Settings = JsonConvert.DeserializeObject<Settings>(Encoding.UTF8.GetString(result));
                 }

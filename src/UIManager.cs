@@ -140,7 +140,7 @@ namespace IxvoVo.Aquarium
 
         public void CloseSettings()
         {
-            Global.Instance.PlayFabManager.UploadConfig("settings_v2.json", Global.Instance.Settings);
+            Global.Instance.PlayFabManager.UploadConfig(Global.SETTINGSJSON, Global.Instance.Settings);
             SettingsModal.CloseWindow();
         }
 
@@ -497,7 +497,7 @@ namespace IxvoVo.Aquarium
             RemoveConfirmButton.SetActive(false);
             RemoveConfirmedText.SetActive(true);
             Global.Instance.CurrentBiomeSettings.EditItems.Clear();
-            Global.Instance.PlayFabManager.UploadConfig("settings_v2.json", Global.Instance.Settings);
+            Global.Instance.PlayFabManager.UploadConfig(Global.SETTINGSJSON, Global.Instance.Settings);
         }
 
     }
