@@ -27,7 +27,7 @@ namespace IxvoVo.Aquarium
         [JsonIgnore]
         public int TotalItemsToLoad { get { return totalItemsToLoad; } }
         [JsonIgnore]
-        public int PercentageItemsDone { get { return totalItemsToLoad == 0 ? 100 : (int)Math.Round((double)((float)(totalItemsToLoad - itemsToLoad) / (float)totalItemsToLoad * 100f), 0); } }
+        public int PercentageItemsDone { get { return totalItemsToLoad == 0 ? 100 : (int)Math.Round((float)(totalItemsToLoad - itemsToLoad) / totalItemsToLoad * 100f, 0); } }
 
         public BiomeSettings()
         {

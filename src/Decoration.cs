@@ -175,8 +175,7 @@ namespace IxvoVo.Aquarium
 
             if (loading.Status == AsyncOperationStatus.Succeeded)
             {
-                Decoration decoration = null;
-                decoration = loading.Result.GetComponent<Decoration>();
+                Decoration decoration = loading.Result.GetComponent<Decoration>();
                 // Registered once per prefab name, but the callback runs for every load.
                 if(!Global.Instance.Editing.Decorations.Exists(d=>d.PrefabName == name))
                 {

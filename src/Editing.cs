@@ -693,12 +693,11 @@ namespace IxvoVo.Aquarium
             newdecoration.transform.localPosition = item.Position;
             newdecoration.transform.localScale = item.Scale;
             newdecoration.transform.rotation = new Quaternion(item.Rotation.x, item.Rotation.y, item.Rotation.z, item.Rotation.w);
-            Decoration decorationComponent = newdecoration;
-            decorationComponent.Layer = item.Layer ?? 1;
-            decorationComponent.Multiplier = item.Multiplier == 0 ? 1 : item.Multiplier;
-            item.DecorationInstance = decorationComponent;
+            newdecoration.Layer = item.Layer ?? 1;
+            newdecoration.Multiplier = item.Multiplier == 0 ? 1 : item.Multiplier;
+            item.DecorationInstance = newdecoration;
 
-            if (decorationComponent.HasExternalNFT && !string.IsNullOrWhiteSpace(item.AssetInfo))
+            if (newdecoration.HasExternalNFT && !string.IsNullOrWhiteSpace(item.AssetInfo))
             {
                 var token = JObject.Parse(item.AssetInfo);
                 string assetid = Convert.ToString(token.SelectToken("asset"));
@@ -715,7 +714,7 @@ namespace IxvoVo.Aquarium
                     }
                     if (found)
                     {
-                        ((ExternalDecoration)decorationComponent).AssignAsset(item.AssetInfo);
+                        ((ExternalDecoration)newdecoration).AssignAsset(item.AssetInfo);
                     }
                 }
             }
@@ -954,7 +953,7 @@ namespace IxvoVo.Aquarium
         {
             // Each toolbox entry gets its own Fish instance. When metadata is present, the
             // instance is renamed to the on-chain name.
-            Fish newFish = Instantiate(fish.gameObject.GetComponent<Fish>());
+            Fish newFish = Instantiate(fish);
             if (asset != null)
             {
                 newFish.name = asset.onchain_metadata.name;

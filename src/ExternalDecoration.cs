@@ -87,16 +87,16 @@ namespace IxvoVo.Aquarium
             if (gifbytes != null)
             {
                 ProGifDecoder.GifInfo info = PGif.GetGifInfo(gifbytes);
-                ratio = ((float)info.m_Height / (float)info.m_Width);
+                ratio = (float)info.m_Height / info.m_Width;
             }
             else
             {
-                ratio = ((float)texture.height / (float)texture.width);
+                ratio = (float)texture.height / texture.width;
             }
 
             if (!RequireSquare)
             {
-                ratio = (float)Math.Max(Math.Min(ratio, 1.35f), TargetSize == 1024 ? 0.2f : 0.65f);
+                ratio = Math.Max(Math.Min(ratio, 1.35f), TargetSize == 1024 ? 0.2f : 0.65f);
                 var xyparent = this.gameObject.transform.parent.localScale.y / this.gameObject.transform.parent.localScale.x;
                 var xyscale = this.gameObject.transform.localScale.y / this.gameObject.transform.localScale.x;
                 var ratioY = (ratio / xyscale) / xyparent;
@@ -137,8 +137,7 @@ namespace IxvoVo.Aquarium
                     }
                     if (texture.height > TargetSize)
                     {
-                        float ratioMultiplier = 0.90f;
-                        ratioMultiplier = (float)Math.Round(TargetSize / (decimal)texture.height, 3);
+                        float ratioMultiplier = (float)Math.Round(TargetSize / (decimal)texture.height, 3);
                         TextureScaler.scale(texture, Convert.ToInt32(texture.width * ratioMultiplier), Convert.ToInt32(texture.height * ratioMultiplier));
                     }
                     Texture mainTexture = null;

@@ -153,7 +153,7 @@ namespace IxvoVo.Aquarium
             }
             else
             {
-                this.CameraView = (CameraView)((int)(this.CameraView + 1));
+                this.CameraView = this.CameraView + 1;
             }
             if (Camera.main.GetComponent<ClampCamera>().Bounds != null)
             {

@@ -57,7 +57,7 @@ namespace IxvoVo.Aquarium
                     }
                     if (rotation.w <= -0.75 && rotation.w >= -0.85)
                     {
-                        change = (float)(Math.Abs((float)rotation.w) - 0.75) / 0.10f;
+                        change = (float)(Math.Abs(rotation.w) - 0.75) / 0.10f;
                     }
                     if (change != -1)
                     {

@@ -47,7 +47,7 @@ class ProGifTextureBuilderV1
             // none, the canvas is rebuilt with background fill.
             for (var i = decodeIndex - 1; i >= 0; i--)
             {
-                if (disposalMethodList[i] == (ushort)0 || disposalMethodList[i] == (ushort)1)
+                if (disposalMethodList[i] == 0 || disposalMethodList[i] == 1)
                 {
                     beforeIndex = i;
                     break;
@@ -95,8 +95,7 @@ class ProGifTextureBuilderV1
         var transparentColor = new Color32(0, 0, 0, 0);
         for (var x = 0; x < texWidth; x++)
         {
-            var currentColumnIndex = x;
-            if (currentRowIndex < y0 || currentRowIndex >= y1 || (currentColumnIndex < x0 || currentColumnIndex >= x1))
+            if (currentRowIndex < y0 || currentRowIndex >= y1 || (x < x0 || x >= x1))
             {
                 if (!useBeforeTex && !filledPixels)
                     pixels[x + (y * texWidth)] = transparentIndex < 0 ? bgColor.Value : transparentColor;

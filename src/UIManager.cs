@@ -461,7 +461,7 @@ namespace IxvoVo.Aquarium
 
             foreach (wallet wallet in Global.Instance.Account.wallets)
             {
-                WalletItem newWallet = Instantiate(WalletTemplateItem, WalletUIList.transform) as WalletItem;
+                WalletItem newWallet = Instantiate(WalletTemplateItem, WalletUIList.transform);
                 newWallet.Wallet = wallet;
                 newWallet.WalletInfo.text = $"{wallet.stake.Substring(0,12)} - {wallet.AssetCount} Assets from {wallet.fishassets.Count + wallet.externalassets.Count} NFTs";
                 newWallet.gameObject.SetActive(true);
