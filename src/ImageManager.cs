@@ -51,13 +51,13 @@ namespace IxvoVo.Aquarium
         {
             while (true)
             {
-                foreach (var gameobject in this.CanvasDecorations)
+                foreach (var decoration in this.CanvasDecorations)
                 {
-                    if (gameobject.CanvasImage != null)
+                    if (decoration.CanvasImage != null)
                     {
                         try
                         {
-                            string base64 = GetCanvasImage(gameobject.safename);
+                            string base64 = GetCanvasImage(decoration.safename);
                             var mod4 = base64.Length % 4;
                             if (mod4 > 0)
                             {
@@ -69,12 +69,12 @@ namespace IxvoVo.Aquarium
                             tex.LoadImage(pngBytes);
 
                             Texture mainTexture = null;
-                            if (gameobject.CanvasImage.GetComponent<MeshRenderer>().material.mainTexture != null)
+                            if (decoration.CanvasImage.GetComponent<MeshRenderer>().material.mainTexture != null)
                             {
-                                mainTexture = gameobject.CanvasImage.GetComponent<MeshRenderer>().material.mainTexture;
+                                mainTexture = decoration.CanvasImage.GetComponent<MeshRenderer>().material.mainTexture;
                             }
-                            gameobject.CanvasImage.GetComponent<MeshRenderer>().material.SetTexture("_EmissionMap", tex);
-                            gameobject.CanvasImage.GetComponent<MeshRenderer>().material.mainTexture = tex;
+                            decoration.CanvasImage.GetComponent<MeshRenderer>().material.SetTexture("_EmissionMap", tex);
+                            decoration.CanvasImage.GetComponent<MeshRenderer>().material.mainTexture = tex;
                             if (mainTexture != null)
                             {
                                 DestroyImmediate(mainTexture, true);

@@ -55,7 +55,7 @@ class ProGifTextureBuilderV1
             }
         }
         
-        if(_debugLog)Debug.Log($" lastDisposalMethod: {lastDisposalMethod} W: {imgData.m_imageWidth} H: {imgData.m_imageHeight} T: {imgData.m_imageTopPosition} L: {imgData.m_imageLeftPosition} Logic W: {gifData.m_logicalScreenWidth} Logic H: {gifData.m_logicalScreenHeight} | DecoddeData: {decodedData.Length}");
+        if(_debugLog)Debug.Log($" lastDisposalMethod: {lastDisposalMethod} W: {imgData.m_imageWidth} H: {imgData.m_imageHeight} T: {imgData.m_imageTopPosition} L: {imgData.m_imageLeftPosition} Logic W: {gifData.m_logicalScreenWidth} Logic H: {gifData.m_logicalScreenHeight} | DecodedData: {decodedData.Length}");
 
         Color32[] pixels;
         if (beforeIndex >= 0)

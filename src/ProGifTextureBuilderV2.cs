@@ -15,10 +15,10 @@ class ProGifTextureBuilderV2
     {
         _debugLog = debugLog;
     }
-    ushort lrx;
-    ushort lry;
-    ushort lrw;
-    ushort lrh;
+    ushort lastRectX;
+    ushort lastRectY;
+    ushort lastRectWidth;
+    ushort lastRectHeight;
     Color32[] lastImageColors;
     
     public Color32[] SetPixel(GifData gifData, List<GifTexture> gifTexList, int decodeIndex, List<ushort> disposalMethodList, int imageIndex, byte[] decodedData, List<byte[]> colorTable, Color32? bgColor, int transparentIndex)
@@ -29,13 +29,14 @@ class ProGifTextureBuilderV2
         
         var x0 = gifData.m_imageBlockList[imageIndex].m_imageLeftPosition;
         var y0 = gifData.m_imageBlockList[imageIndex].m_imageTopPosition;
-        var x1 = gifData.m_imageBlockList[imageIndex].m_imageWidth;
-        var y1 = gifData.m_imageBlockList[imageIndex].m_imageHeight;
+        var imageWidth = gifData.m_imageBlockList[imageIndex].m_imageWidth;
+        var imageHeight = gifData.m_imageBlockList[imageIndex].m_imageHeight;
         var pixels = new Color32[area];
 
         var isTransparency = transparentIndex >= 0;
         var isInterlaced = gifData.m_imageBlockList[imageIndex].m_interlaceFlag;
-        // The first frame counts as disposal 2. lrh is still 0 then, so nothing is cleared.
+        // The first frame counts as disposal 2. lastRectHeight is still 0 then, so nothing is
+        // cleared.
         var lastDisposalMethod = decodeIndex > 0 ? disposalMethodList[decodeIndex - 1] : (ushort)2;
 
         try
@@ -76,11 +77,11 @@ class ProGifTextureBuilderV2
                     // when this frame has a transparent index, otherwise to the background.
                     var c = isTransparency ? new Color32(0, 0, 0, 0) : bgColor.Value;
 
-                    for (var i = 0; i < lrh; i++)
+                    for (var i = 0; i < lastRectHeight; i++)
                     {
                         // The row is flipped because the array is bottom-up.
-                        var c0 = ((logicH - 1) - lry - i) * logicW + lrx;
-                        for (var j = c0 + lrw; c0 < j; ++c0)
+                        var c0 = ((logicH - 1) - lastRectY - i) * logicW + lastRectX;
+                        for (var j = c0 + lastRectWidth; c0 < j; ++c0)
                         {
                             if (c0 >= 0 && c0 < pixels.Length)
                             {
@@ -98,7 +99,7 @@ class ProGifTextureBuilderV2
 
             var k = 0;
    
-            for (var i = 0; i < y1; i++)
+            for (var i = 0; i < imageHeight; i++)
             {
                 var row = i;
 
@@ -107,7 +108,7 @@ class ProGifTextureBuilderV2
                     
                     // Interlace passes run start 0 step 8, then 4 step 8, then 2 step 4, then 1
                     // step 2. A height of 8 gives rows 0,4,2,6,1,3,5,7.
-                    while (interlacey >= y1)
+                    while (interlacey >= imageHeight)
                     {
                         pass++;
                         switch (pass)
@@ -136,14 +137,14 @@ class ProGifTextureBuilderV2
                 // Rows below the canvas are skipped, their pixels still read from the data.
                 if (row < 0 || row >= logicH)
                 {
-                    k += x1;
+                    k += imageWidth;
                     continue;
                 }
 
                 var ofs = row * logicW;
                 var i0 = ofs + x0;
-                var i1 = i0 + x1;
-                var rowEnd = k + x1;
+                var i1 = i0 + imageWidth;
+                var rowEnd = k + imageWidth;
 
                 // Clips the span at the canvas row's right edge so it can't wrap into the next
                 // row; the clipped pixels are still skipped in the data.
@@ -172,10 +173,10 @@ class ProGifTextureBuilderV2
             
             // These are recorded only after a complete draw. An exception leaves the previous
             // rectangle and base unchanged.
-            lry = y0;
-            lrx = x0;
-            lrw = x1;
-            lrh = y1;
+            lastRectY = y0;
+            lastRectX = x0;
+            lastRectWidth = imageWidth;
+            lastRectHeight = imageHeight;
             lastImageColors = pixels;
             return pixels;
         }
