@@ -40,7 +40,12 @@ namespace Example
                 switch (words[0])
                 {
                     case "type":
-                        Find(words[1])?.GetComponent<TMP_InputField>().text = string.Join(" ", words.Skip(2));
+                        if (Find(words[1]) is GameObject target)
+                        {
+                            var field = target.GetComponent<TMP_InputField>();
+                            field.ActivateInputField();
+                            field.text = string.Join(" ", words.Skip(2));
+                        }
                         break;
                     case "click":
                         Click(words[1]);
@@ -306,7 +311,7 @@ namespace Example
                         text.Append($" \"{label.text}\"");
                         break;
                     case TMP_InputField field:
-                        text.Append($" field \"{field.text}\"");
+                        text.Append($" field \"{field.text}\"{(field.isFocused ? " focused" : "")}");
                         break;
                     case Image image when image.color.a < 1:
                         text.Append($" alpha {image.color.a:F2}");

@@ -217,6 +217,8 @@ namespace Example
             var welcome = ui.WelcomeModal.transform;
             playFab.UsernameObject = Field("Username", welcome);
             playFab.PasswordObject = Field("Password", welcome);
+            playFab.UsernameObject.onEndEdit.AddListener(_ => ui.UserNameChanged());
+            playFab.PasswordObject.onEndEdit.AddListener(_ => ui.PasswordChanged());
             playFab.StatusLabel = Label("LoginStatus", welcome);
             ui.StatusLabel = Label("LoadingStatus", welcome);
             ui.WelcomeButtons = Make("WelcomeButtons", welcome);

@@ -154,6 +154,11 @@ namespace UnityEngine
             }
             coroutines.RemoveAll(c => c.done);
 
+            foreach (var behaviour in Live().Where(b => b.started))
+            {
+                Call(behaviour, ref behaviour.lateUpdate, "LateUpdate");
+            }
+
             var destroy = pendingDestroy.ToList();
             pendingDestroy.Clear();
             foreach (var obj in destroy)

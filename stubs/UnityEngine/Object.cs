@@ -281,6 +281,7 @@ namespace UnityEngine
         internal bool started;
         internal Action update;
         internal Action fixedUpdate;
+        internal Action lateUpdate;
 
         public Coroutine StartCoroutine(IEnumerator routine)
         {

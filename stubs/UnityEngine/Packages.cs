@@ -10,6 +10,8 @@ namespace UnityEngine.Events
 {
     public delegate void UnityAction();
 
+    public delegate void UnityAction<T0>(T0 arg0);
+
     public class UnityEvent
     {
         internal List<UnityAction> listeners = new List<UnityAction>();
@@ -38,6 +40,24 @@ namespace UnityEngine.Events
                     : listener);
             }
             return copy;
+        }
+    }
+
+    public class UnityEvent<T0>
+    {
+        private readonly List<UnityAction<T0>> listeners = new List<UnityAction<T0>>();
+
+        public void AddListener(UnityAction<T0> call)
+        {
+            listeners.Add(call);
+        }
+
+        public void Invoke(T0 arg0)
+        {
+            foreach (var listener in listeners.ToList())
+            {
+                listener(arg0);
+            }
         }
     }
 }
@@ -86,14 +106,35 @@ namespace TMPro
     {
     }
 
-    public class TMP_InputField : Behaviour
+    /// <summary>One field has the focus; Enter in it ends the edit, in that frame's LateUpdate.</summary>
+    public class TMP_InputField : MonoBehaviour
     {
-        public string text = "";
-        [NonSerialized] internal bool focused;
+        public class SubmitEvent : UnityEngine.Events.UnityEvent<string>
+        {
+        }
 
+        private static TMP_InputField focusedField;
+        private int focusFrame;
+
+        public string text = "";
+        public SubmitEvent onEndEdit = new SubmitEvent();
+
+        public bool isFocused { get { return focusedField == this; } }
+
+        /// <summary>Takes the focus; the Enter of the frame in which it does so is not this field's.</summary>
         public void ActivateInputField()
         {
-            focused = true;
+            focusedField = this;
+            focusFrame = Engine.frameCount;
+        }
+
+        private void LateUpdate()
+        {
+            if (isFocused && focusFrame < Engine.frameCount && (Input.GetKey(KeyCode.Return) || Input.GetKey(KeyCode.KeypadEnter)))
+            {
+                focusedField = null;
+                onEndEdit.Invoke(text);
+            }
         }
     }
 }
